@@ -456,8 +456,8 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
         string? overrideId;
         lock (_syncRoot) { overrideId = _overrideBehaviorId; }
 
-        // Safety states (Emergency, ReadyHeartbeat) skip the override, so an operator takeover can
-        // never hide them; the mapped behavior always applies there.
+        // The safety state (EmergencyStop) skips the override, so an operator takeover can never
+        // hide it; the mapped behavior always applies there.
         if (!IsSafetyState(signalState)
             && !string.IsNullOrWhiteSpace(overrideId))
         {
@@ -734,7 +734,7 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
     /// These states are never overridden by a takeover, as checked in ApplyState.
     /// </summary>
     private static bool IsSafetyState(SignalTowerState signalState) =>
-        signalState is SignalTowerState.Emergency or SignalTowerState.ReadyHeartbeat;
+        signalState is SignalTowerState.EmergencyStop;
 
     private static bool HasSlowMode(SignalStateBehaviorModel behavior) =>
         behavior.Red == SignalBehaviorMode.SlowBlink ||
