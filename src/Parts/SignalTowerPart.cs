@@ -572,14 +572,14 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
 
     private void ApplyOutputs(SignalStateBehaviorModel behavior, bool slowPhase, bool fastPhase)
     {
-        WriteLightOutput(Red, behavior.Red, slowPhase, fastPhase);
-        WriteLightOutput(Yellow, behavior.Yellow, slowPhase, fastPhase);
-        WriteLightOutput(Green, behavior.Green, slowPhase, fastPhase);
-        WriteLightOutput(Blue, behavior.Blue, slowPhase, fastPhase);
+        WriteLightOutput(Red, behavior.Red, slowPhase, fastPhase, "Red");
+        WriteLightOutput(Yellow, behavior.Yellow, slowPhase, fastPhase, "Yellow");
+        WriteLightOutput(Green, behavior.Green, slowPhase, fastPhase, "Green");
+        WriteLightOutput(Blue, behavior.Blue, slowPhase, fastPhase, "Blue");
         WriteBuzzerOutput(Buzzer, behavior.Buzzer, slowPhase, fastPhase);
     }
 
-    private void WriteLightOutput(SDM.Motion.Abstractions.IDigitalOutput? port, SignalBehaviorMode mode, bool slowPhase, bool fastPhase)
+    private void WriteLightOutput(SDM.Motion.Abstractions.IDigitalOutput? port, SignalBehaviorMode mode, bool slowPhase, bool fastPhase, string portName)
     {
         if (port is null) return;
 
@@ -593,7 +593,7 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
             _ => false
         };
 
-        SafeSetOutput(port, value, portName: "Light");
+        SafeSetOutput(port, value, portName);
     }
 
     private void WriteBuzzerOutput(SDM.Motion.Abstractions.IDigitalOutput? port, BuzzerBehaviorMode mode, bool slowPhase, bool fastPhase)
