@@ -251,19 +251,22 @@ namespace Plugin.Component.SignalTower.Services
 
             var description = SignalStateMapper.StateText(signalState);
             var buzzerSounds = behavior != null && behavior.Buzzer != BuzzerBehaviorMode.Off;
-            // A silent state clears the mute, so the next sounding state rings again.
-            if (!buzzerSounds)
+            lock (_sync)
             {
-                _softwareMuted = false;
-            }
-            else if (signalState != _softwareSignalState)
-            {
-                // 消音绑定当前状态，状态一离开就重新激活蜂鸣（让未确认的换档告警不被旧消音吞掉）。
-                _softwareMuted = false;
-            }
+                // A silent state clears the mute, so the next sounding state rings again.
+                if (!buzzerSounds)
+                {
+                    _softwareMuted = false;
+                }
+                else if (signalState != _softwareSignalState)
+                {
+                    // 消音绑定当前状态，状态一离开就重新激活蜂鸣（让未确认的换档告警不被旧消音吞掉）。
+                    _softwareMuted = false;
+                }
 
-            _softwareWouldBuzz = buzzerSounds;
-            _softwareSignalState = signalState;
+                _softwareWouldBuzz = buzzerSounds;
+                _softwareSignalState = signalState;
+            }
 
             _eventBus?.GetEvent<PubSubEvent<SignalTowerStateEvent>>().Publish(new SignalTowerStateEvent(
                 behavior != null ? SignalStateMapper.ToIndicator(behavior.Red) : 0,
@@ -338,10 +341,14 @@ namespace Plugin.Component.SignalTower.Services
 
             // Muting is refused when nothing is sounding or it is already muted, so StateChanged
             // fires only on a real change.
-            if (!_softwareWouldBuzz || _softwareMuted)
-                return false;
+            lock (_sync)
+            {
+                if (!_softwareWouldBuzz || _softwareMuted)
+                    return false;
 
-            _softwareMuted = true;
+                _softwareMuted = true;
+            }
+
             StateChanged?.Invoke();
             return true;
         }
