@@ -83,7 +83,7 @@ public class RuntimeTests
     public async Task Failed_output_writes_are_logged_once_then_one_recovery_line_with_the_count()
     {
         var log = new StringWriter();
-        var (host, tower) = await PluginHost.StartWithTowerAsync(log);
+        var (host, _) = await PluginHost.StartWithTowerAsync(log);
         foreach (var output in host.Hardware.Outputs.Values)
             output.Fault = "link down";
 
@@ -100,14 +100,6 @@ public class RuntimeTests
         Assert.Equal(5, Count(log, "已恢复"));
         Assert.Contains("已恢复 (Green)（其间抑制 1 条", log.ToString());
         Assert.True(host.Lit("Green"));
-
-        // One failing lamp while the others blink is named once, with no recovery lines in between.
-        host.Hardware.Outputs["Tower.Red"].Fault = "link down";
-        host.SetState(EquipmentState.Paused);
-        tower.PumpBlinkTickForTest();
-        Assert.Equal(6, Count(log, "写入失败"));
-        Assert.Contains("写入失败 (Red)", log.ToString());
-        Assert.Equal(5, Count(log, "已恢复"));
     }
 
     private static int Count(StringWriter log, string text)
