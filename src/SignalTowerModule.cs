@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.Component.SignalTower.Parts;
+using Plugin.Component.SignalTower.Providers;
 using Plugin.Component.SignalTower.Services;
 using Plugin.Component.SignalTower.ViewModels;
 using Plugin.Component.SignalTower.Views;
@@ -35,8 +36,8 @@ namespace Plugin.Component.SignalTower
             // its registrations never reach the container.
             var services = new ServiceCollection();
 
-            services.AddSingleton<Plugin.Component.SignalTower.Providers.SignalTowerBehaviorOptionsProvider>();
-            services.AddSingletonAlias<IParamOptionsProvider, Plugin.Component.SignalTower.Providers.SignalTowerBehaviorOptionsProvider>();
+            services.AddSingleton<SignalTowerBehaviorOptionsProvider>();
+            services.AddSingletonAlias<IParamOptionsProvider, SignalTowerBehaviorOptionsProvider>();
             services.AddSingleton<SignalTowerPartHost>();
             services.AddSingleton<SignalTowerSettingsService>();
             services.AddSingleton<SignalTowerPartTypeProvider>();
