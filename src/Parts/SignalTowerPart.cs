@@ -53,11 +53,11 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
     /// <summary>上一次应用状态时"本应蜂鸣"的结果（映射+接管结果，未经静音门控）。</summary>
     private bool _lastWouldBuzz;
 
-    public SDM.Motion.Abstractions.IDigitalOutput? Red { get; private set; } = null;
-    public SDM.Motion.Abstractions.IDigitalOutput? Yellow { get; private set; } = null;
-    public SDM.Motion.Abstractions.IDigitalOutput? Green { get; private set; } = null;
-    [OptionalSlot] public SDM.Motion.Abstractions.IDigitalOutput? Blue { get; private set; }
-    [OptionalSlot] public SDM.Motion.Abstractions.IDigitalOutput? Buzzer { get; private set; }
+    public IDigitalOutput? Red { get; private set; }
+    public IDigitalOutput? Yellow { get; private set; }
+    public IDigitalOutput? Green { get; private set; }
+    [OptionalSlot] public IDigitalOutput? Blue { get; private set; }
+    [OptionalSlot] public IDigitalOutput? Buzzer { get; private set; }
 
     public SignalTowerState CurrentState
     {
@@ -72,15 +72,15 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
 
     protected override void OnInitialize()
     {
-        SDM.Motion.Abstractions.IDigitalOutput red = Hardware.GetDigitalOutput(GetPortKey("Red"));
-        SDM.Motion.Abstractions.IDigitalOutput yellow = Hardware.GetDigitalOutput(GetPortKey("Yellow"));
-        SDM.Motion.Abstractions.IDigitalOutput green = Hardware.GetDigitalOutput(GetPortKey("Green"));
-        SDM.Motion.Abstractions.IDigitalOutput? blue = null;
+        IDigitalOutput red = Hardware.GetDigitalOutput(GetPortKey("Red"));
+        IDigitalOutput yellow = Hardware.GetDigitalOutput(GetPortKey("Yellow"));
+        IDigitalOutput green = Hardware.GetDigitalOutput(GetPortKey("Green"));
+        IDigitalOutput? blue = null;
         string? bluePortKey = GetOptionalPortKey("Blue");
         if (bluePortKey is not null)
             blue = Hardware.GetDigitalOutput(bluePortKey);
 
-        SDM.Motion.Abstractions.IDigitalOutput? buzzer = null;
+        IDigitalOutput? buzzer = null;
         string? buzzerPortKey = GetOptionalPortKey("Buzzer");
         if (buzzerPortKey is not null)
             buzzer = Hardware.GetDigitalOutput(buzzerPortKey);
@@ -148,8 +148,8 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
         lock (_syncRoot)
         {
             // 创建但不启动闪烁定时器
-            _slowBlinkTimer = new Timer(OnSlowBlinkTick, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-            _fastBlinkTimer = new Timer(OnFastBlinkTick, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            _slowBlinkTimer = new Timer(OnSlowBlinkTick, null, Timeout.Infinite, Timeout.Infinite);
+            _fastBlinkTimer = new Timer(OnFastBlinkTick, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         ApplyCurrentState();
@@ -516,8 +516,8 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
             // Each timer runs only when some lamp or the buzzer uses its rate; the period is used
             // as the first delay, so the first toggle comes one interval after the "on" write
             // below.
-            _slowBlinkTimer?.Change(useSlow ? slowMs : System.Threading.Timeout.Infinite, useSlow ? slowMs : System.Threading.Timeout.Infinite);
-            _fastBlinkTimer?.Change(useFast ? fastMs : System.Threading.Timeout.Infinite, useFast ? fastMs : System.Threading.Timeout.Infinite);
+            _slowBlinkTimer?.Change(useSlow ? slowMs : Timeout.Infinite, useSlow ? slowMs : Timeout.Infinite);
+            _fastBlinkTimer?.Change(useFast ? fastMs : Timeout.Infinite, useFast ? fastMs : Timeout.Infinite);
         }
 
         ApplyOutputs(behavior, slowPhase: true, fastPhase: true);
@@ -579,7 +579,7 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
         WriteBuzzerOutput(Buzzer, behavior.Buzzer, slowPhase, fastPhase);
     }
 
-    private void WriteLightOutput(SDM.Motion.Abstractions.IDigitalOutput? port, SignalBehaviorMode mode, bool slowPhase, bool fastPhase, string portName)
+    private void WriteLightOutput(IDigitalOutput? port, SignalBehaviorMode mode, bool slowPhase, bool fastPhase, string portName)
     {
         if (port is null) return;
 
@@ -596,7 +596,7 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
         SafeSetOutput(port, value, portName);
     }
 
-    private void WriteBuzzerOutput(SDM.Motion.Abstractions.IDigitalOutput? port, BuzzerBehaviorMode mode, bool slowPhase, bool fastPhase)
+    private void WriteBuzzerOutput(IDigitalOutput? port, BuzzerBehaviorMode mode, bool slowPhase, bool fastPhase)
     {
         if (port is null) return;
 
@@ -685,18 +685,18 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
 
     private void StopBlinkTimers()
     {
-        _slowBlinkTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-        _fastBlinkTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+        _slowBlinkTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+        _fastBlinkTimer?.Change(Timeout.Infinite, Timeout.Infinite);
     }
 
     private void StopBlinkTimersLocked()
     {
-        _slowBlinkTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+        _slowBlinkTimer?.Change(Timeout.Infinite, Timeout.Infinite);
         // Stopping before Dispose keeps a tick from being scheduled between the two calls; the
         // fields are nulled so later Change calls do nothing.
         _slowBlinkTimer?.Dispose();
         _slowBlinkTimer = null;
-        _fastBlinkTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+        _fastBlinkTimer?.Change(Timeout.Infinite, Timeout.Infinite);
         _fastBlinkTimer?.Dispose();
         _fastBlinkTimer = null;
     }
@@ -752,7 +752,7 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
         behavior.Buzzer == BuzzerBehaviorMode.FastBeep;
 
     private (int slowMs, int fastMs) GetBlinkIntervals() =>
-        (_deps ?? throw new System.InvalidOperationException("信号塔尚未装配。"))
+        (_deps ?? throw new InvalidOperationException("信号塔尚未装配。"))
         .Settings.LoadBlinkIntervals();
 
     private void PublishStateEvent(string stateText, SignalStateBehaviorModel? behavior)
@@ -771,7 +771,7 @@ public sealed class SignalTowerPart : PartBase, ISignalTower, ISignalTowerBuzzer
             BlueResourceConfigured: HasConfiguredResource(Blue)));
     }
 
-    private static bool HasConfiguredResource(SDM.Motion.Abstractions.IDigitalOutput? port) => port is not null;
+    private static bool HasConfiguredResource(IDigitalOutput? port) => port is not null;
 
     private static EquipmentState GetCurrentEquipmentState(SignalTowerPartDependencies deps)
     {
