@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Plugin.Component.SignalTower.Services;
 
 namespace Plugin.Component.SignalTower.Models;
 
@@ -8,6 +9,6 @@ public sealed class SignalTowerSettingsModel
     /// Defaults to an empty list, never null, so readers can enumerate it without a check.
     /// </summary>
     public IReadOnlyList<SignalStateBehaviorModel> StateBehaviors { get; set; } = [];
-    public int SlowBlinkIntervalMs { get; set; } = 1000;
-    public int FastBlinkIntervalMs { get; set; } = 300;
+    public int SlowBlinkIntervalMs { get; set; } = SignalTowerSettingsService.DefaultSlowBlinkIntervalMs;
+    public int FastBlinkIntervalMs { get; set; } = SignalTowerSettingsService.DefaultFastBlinkIntervalMs;
 }

@@ -28,8 +28,8 @@ namespace Plugin.Component.SignalTower.ViewModels
         private readonly ILogService _logger;
         private readonly IEventAggregator _toastService;
         private string _newBehaviorName = string.Empty;
-        private string _slowBlinkIntervalText = 1000.ToString();
-        private string _fastBlinkIntervalText = 300.ToString();
+        private string _slowBlinkIntervalText = SignalTowerSettingsService.DefaultSlowBlinkIntervalMs.ToString();
+        private string _fastBlinkIntervalText = SignalTowerSettingsService.DefaultFastBlinkIntervalMs.ToString();
 
         public SignalTowerSettingsViewModel(
             SignalTowerSettingsService settingsService,
@@ -220,9 +220,9 @@ namespace Plugin.Component.SignalTower.ViewModels
             // Surrounding whitespace is trimmed, and a null text fails the parse. The minimum is
             // 100 with no upper bound. "100" and " 250 " are accepted, while "99" and "1.5" are
             // rejected.
-            if (!int.TryParse(text?.Trim(), out var value) || value < 100)
+            if (!int.TryParse(text?.Trim(), out var value) || value < SignalTowerSettingsService.MinBlinkIntervalMs)
             {
-                throw new InvalidOperationException($"{fieldName}必须是大于或等于 {100} 的整数（ms）。");
+                throw new InvalidOperationException($"{fieldName}必须是大于或等于 {SignalTowerSettingsService.MinBlinkIntervalMs} 的整数（ms）。");
             }
 
             return value;
